@@ -31,6 +31,7 @@ namespace RegisterExtension {
                   + "on the main thread."
                 );
                 Output.Stream(e.Message.ToString());
+                Output.WriteStream(false);
             }
             return Program.E_Fail;
         }
@@ -77,6 +78,7 @@ namespace RegisterExtension {
 
         private static void HandleUnhandled(object sender, UnhandledExceptionEventArgs args) {
             Output.Stream(args.ExceptionObject != null ? args.ExceptionObject.ToString() : args.ToString());
+            Output.WriteStream(false);
 
             Environment.Exit(Program.E_Fail);
         }
