@@ -13,9 +13,7 @@ namespace RegisterExtension {
             try {
                 return MainImplementation(args, out handlerInstalled);
             } catch (System.Security.SecurityException se) {
-                bool handle = handlerInstalled;
-
-                if (handle) {
+                if (handlerInstalled) {
                     Output.Stream(
                          "A security exception has occurred."
                         + "It appears that you do not the appropriate permissions to "
@@ -30,7 +28,7 @@ namespace RegisterExtension {
                     "An unmanaged exception was encountered "
                   + "on the main thread."
                 );
-                Output.Stream(e.Message.ToString());
+                Output.Stream(e.Message);
                 Output.WriteStream(false);
             }
             return Program.E_Fail;
@@ -50,14 +48,14 @@ namespace RegisterExtension {
 
                 if (Program.ValidateImage(extension, parsingEngine) < 0) {
                     Output.Stream("FATAL ERROR:");
-                    Output.Stream("Validation of the HYSYS extension " + extension.FullFileName.ToString() + " failed.");
+                    Output.Stream("Validation of the HYSYS extension " + extension.FullFileName + " failed.");
                     Output.WriteStream(extension.ExecutedFromGUI);
                     return Program.E_Fail;
                 }
 
                 if (extension.RegisterImage(true) < 0) {
                     Output.Stream("FATAL ERROR:");
-                    Output.Stream((extension.IsRegistering ? "Registration" : "Unregistration") + " of the HYSYS extension " + extension.FullFileName.ToString() + " failed.");
+                    Output.Stream((extension.IsRegistering ? "Registration" : "Unregistration") + " of the HYSYS extension " + extension.FullFileName + " failed.");
                     Output.WriteStream(extension.ExecutedFromGUI);
                     return Program.E_Fail;
                 }
