@@ -1,12 +1,11 @@
 namespace RegisterExtension {
     using System;
     using System.IO;
-    using Microsoft.Win32;
     using System.Security.Permissions;
 
     public sealed partial class Program {
         [STAThread]
-        [EnvironmentPermission(System.Security.Permissions.SecurityAction.LinkDemand, Unrestricted = true)]
+        [EnvironmentPermission(SecurityAction.LinkDemand, Unrestricted = true)]
         public static int Main(string[] args) {
             bool handlerInstalled = false;
 
@@ -82,7 +81,7 @@ namespace RegisterExtension {
         }
 
         private static int ValidateImage(Extension extension, ParsingEngine parsingEngine) {
-            int returnValue = S_OK;
+            int returnValue = Program.S_OK;
 
             try {
                 //Attemp to open the edf
